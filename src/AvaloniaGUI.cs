@@ -87,6 +87,11 @@ namespace DorriLio.AvaloniaGUI
         }
 
         /// <summary>
+        /// The current value as spaced uppercase hex, as the row COPY button reads it.
+        /// </summary>
+        public string FormattedHex => CurrentValueHex.ToUpperInvariant();
+
+        /// <summary>
         /// Spaces and letter case are ignored, so "0a 1b" equals "0A1B". An empty new value never
         /// counts as modified.
         /// </summary>

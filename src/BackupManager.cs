@@ -110,9 +110,11 @@ public static class BackupManager
             if (File.Exists(metadataFile))
             {
                 // Splitting at the first '=' only lets values contain '='. A line with no '=' maps
-                // its whole text to an empty value.
+                // its whole text to an empty value. Notes typed over several lines give extra
+                // lines, blank or repeated; only the first line of each key is kept.
                 var metadata = File.ReadAllLines(metadataFile)
                                   .Select(line => line.Split('=', 2))
+                                  .DistinctBy(parts => parts[0])
                                   .ToDictionary(parts => parts[0], parts => parts.Length > 1 ? parts[1] : "");
                 
                 if (metadata.ContainsKey("OriginalFile"))

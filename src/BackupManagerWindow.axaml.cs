@@ -312,7 +312,7 @@ namespace DorriLio.AvaloniaGUI
             var dialog = new FilePickerSaveOptions
             {
                 Title = "Export Backup",
-                SuggestedFileName = $"backup_{selectedBackup.Date:yyyyMMdd_HHmmss}.zip"
+                SuggestedFileName = $"backup_{selectedBackup.CreationDate:yyyyMMdd_HHmmss}.zip"
             };
 
             // This is null when the user cancels the picker, and then nothing is exported.
@@ -320,8 +320,9 @@ namespace DorriLio.AvaloniaGUI
             if (result != null)
             {
                 UpdateStatus("Exporting backup...");
-                // LocalPath turns the picked item's file URI into a plain file system path.
-                var exportResult = await BackupManager.ExportBackupAsync(selectedBackup, result.Path.LocalPath);
+                // LocalPath turns the picked item's file URI into a plain file system path; the
+                // backup is copied into the folder the user picked the file in.
+                var exportResult = await BackupManager.ExportBackupAsync(selectedBackup, Path.GetDirectoryName(result.Path.LocalPath)!);
                 UpdateStatus(exportResult);
             }
         }

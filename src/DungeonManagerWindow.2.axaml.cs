@@ -12,7 +12,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Linq;
 using System.Net.Http.Json;
-using DorriLio.GUILib;
 
 namespace DorriLio.AvaloniaGUI;
 

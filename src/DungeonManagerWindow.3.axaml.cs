@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using DorriLio.Common.Models;
-using DorriLio.Common.Services;
 using System.IO;
 
 namespace DorriLio.AvaloniaGUI;

@@ -10,7 +10,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using OidasMuseum3D;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,11 +51,6 @@ namespace DorriLio.AvaloniaGUI
         private Button LocalImportFileButton;
         private Button LocalExportButton;
         private Button LocalUseInGameButton;
-
-        public DungeonManagerWindow()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Builds the whole visual tree in code. Every named control is registered in one
@@ -245,7 +239,7 @@ namespace DorriLio.AvaloniaGUI
             // FuncDataTemplate<T> only matches items assignable to T, so the save-file combo must
             // be filled with DiscoveredSaveFile objects. The build function ignores the item and
             // scope arguments, so the template's controls get their data from the DataContext.
-            SaveFileComboBox.ItemTemplate = new FuncDataTemplate<DiscoveredSaveFile>((_, _) => BuildSaveFileTemplate());
+            SaveFileComboBox.ItemTemplate = new FuncDataTemplate<DiscoveredSaveFile>((_, _) => CreateDisplayNameText());
             saveSlotPanel.Children.Add(SaveFileComboBox);
             headerGrid.Children.Add(saveSlotPanel);
 
@@ -290,14 +284,14 @@ namespace DorriLio.AvaloniaGUI
 
             var filterGrid = CreateFilterGrid();
             OnlineCategoryComboBox = Register(nameScope, "OnlineCategoryComboBox", CreateFilterComboBox());
-            OnlineCategoryComboBox.ItemTemplate = new FuncDataTemplate<DungeonCategory>((_, _) => BuildCategoryTemplate());
+            OnlineCategoryComboBox.ItemTemplate = new FuncDataTemplate<DungeonCategory>((_, _) => CreateDisplayNameText());
             filterGrid.Children.Add(OnlineCategoryComboBox);
             OnlineSearchTextBox = Register(nameScope, "OnlineSearchTextBox", CreateSearchTextBox());
             filterGrid.Children.Add(OnlineSearchTextBox);
             OnlineContent.Children.Add(filterGrid);
 
             OnlineDungeonListBox = Register(nameScope, "OnlineDungeonListBox", CreateDungeonListBox());
-            OnlineDungeonListBox.ItemTemplate = new FuncDataTemplate<DungeonInfo>((_, _) => BuildOnlineDungeonTemplate());
+            OnlineDungeonListBox.ItemTemplate = new FuncDataTemplate<DungeonInfo>((_, _) => CreateGlyphPanel());
             OnlineContent.Children.Add(CreateListBorder(OnlineDungeonListBox, 10));
 
             var actionGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -351,14 +345,14 @@ namespace DorriLio.AvaloniaGUI
             LocalListSelectionComboBox = Register(nameScope, "LocalListSelectionComboBox", CreateFilterComboBox());
             // Typed as object, so this template matches whatever item type the local list combo is
             // given.
-            LocalListSelectionComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLocalListTemplate());
+            LocalListSelectionComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePlainText());
             filterGrid.Children.Add(LocalListSelectionComboBox);
             LocalSearchTextBox = Register(nameScope, "LocalSearchTextBox", CreateSearchTextBox());
             filterGrid.Children.Add(LocalSearchTextBox);
             LocalContent.Children.Add(filterGrid);
 
             LocalDungeonListBox = Register(nameScope, "LocalDungeonListBox", CreateDungeonListBox());
-            LocalDungeonListBox.ItemTemplate = new FuncDataTemplate<LocalDungeonItem>((_, _) => BuildLocalDungeonTemplate());
+            LocalDungeonListBox.ItemTemplate = new FuncDataTemplate<LocalDungeonItem>((_, _) => CreateDungeonPanel());
             LocalContent.Children.Add(CreateListBorder(LocalDungeonListBox, 15));
 
             var actionGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using DorriLio.AvaloniaGUI.ViewModels;
 
 namespace DorriLio.AvaloniaGUI
 {
@@ -31,17 +30,6 @@ namespace DorriLio.AvaloniaGUI
 
         private static readonly FuncDataTemplate<object> DungeonTemplate =
             new FuncDataTemplate<object>((item, scope) => CreateDungeonPanel());
-
-        public DungeonManagerWindow()
-        {
-            // This loads the paired XAML markup for the window.
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
 
         private static TextBlock CreateDisplayNameText()
         {

@@ -6,8 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
-using GeminumisV2;
-using GeminumisV2.RNG;
 
 namespace DorriLio.AvaloniaGUI;
 
@@ -304,8 +302,8 @@ public partial class LocalDungeonBrowserWindow : Window
                         return;
                     }
                     
-                    // Save the imported dungeon
-                    if (await LocalService.SaveDungeonAsync(dungeon, null))
+                    // Save the imported dungeon into the list being shown
+                    if (await LocalService.SaveDungeonAsync(dungeon, _selectedList?.Name))
                     {
                         _statusTextBlock.Text = $"Successfully imported '{dungeon.Name}'";
                         
@@ -421,11 +419,15 @@ public partial class LocalDungeonBrowserWindow : Window
                     _statusTextBlock.Text = $"Successfully deleted dungeon '{selectedDungeon.Name}'";
                     
                     // Refresh the list
+                    int listIndex = _listSelectionComboBox.SelectedIndex;
                     _selectedList = await LocalService.LoadListAsync(_selectedList.Name);
+                    _allLists[listIndex] = _selectedList!;
                     await LoadDungeonsForSelectedListAsync();
                     
-                    // Update list entries in combobox
+                    // Update list entries in combobox; rebuilding it clears the selection, so the
+                    // same list is selected again and shows its remaining dungeons
                     UpdateListComboBox();
+                    _listSelectionComboBox.SelectedIndex = listIndex;
                 }
                 else
                 {

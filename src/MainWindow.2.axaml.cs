@@ -10,6 +10,7 @@
  * ConfigurationManager after most path or selection changes.
  */
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage; // For IStorageProvider
 using System;
@@ -513,13 +514,14 @@ namespace DorriLio.AvaloniaGUI
 
         /// <summary>
         /// Runs on every change of the save list selection, including when the selection is set in
-        /// code during startup or reverted below.
+        /// code during startup. Reverting a cancelled change below does not run it again.
         /// </summary>
         private async void DiscoveredSaveFilesComboBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
             if (!await CheckUnsavedChangesAsync())
             {
-                // Revert selection
+                // Revert selection; the handler is detached meanwhile, so the revert does not ask again
+                _discoveredSaveFilesComboBox.SelectionChanged -= DiscoveredSaveFilesComboBox_SelectionChanged;
                 if (e.RemovedItems.Count > 0)
                 {
                      // Puts the previous save back in the combo box; the in-memory bytes and edits
@@ -531,6 +533,7 @@ namespace DorriLio.AvaloniaGUI
                     // With no previous item the selection is cleared instead.
                     _discoveredSaveFilesComboBox.SelectedIndex = -1;
                 }
+                _discoveredSaveFilesComboBox.SelectionChanged += DiscoveredSaveFilesComboBox_SelectionChanged;
                 return;
             }
 
@@ -911,6 +914,110 @@ namespace DorriLio.AvaloniaGUI
             // Force UI refresh by resetting ItemsSource
             _poisonStatusComboBox.ItemsSource = null;
             _poisonStatusComboBox.ItemsSource = PoisonOptions;
+        }
+
+        /// <summary>
+        /// Empties the hex dump, the info lines and the property rows, puts the rite and status
+        /// boxes back on their first entry and disables both APPLY buttons. With true the headstone
+        /// list is emptied too.
+        /// </summary>
+        private void ClearAllHeadstoneDataAndControls(bool clearHeadstoneList)
+        {
+            ClearRawHexDump();
+            _dungeonTypeHexInfoTextBlock.Text = string.Empty;
+            _joinReqsHexInfoTextBlock.Text = string.Empty;
+            HeadstonePropertyEditors.Clear();
+            (this.FindControl<ScrollViewer>("PropertiesPage1")?.Content as StackPanel)?.Children.Clear();
+            (this.FindControl<ScrollViewer>("PropertiesPage2")?.Content as StackPanel)?.Children.Clear();
+
+            foreach (var comboBox in new[] { _riteSlot1ComboBox, _riteSlot2ComboBox, _riteSlot3ComboBox, _riteSlot4ComboBox, _fourthLayerStatusComboBox, _poisonStatusComboBox })
+            {
+                comboBox.SelectedIndex = 0;
+            }
+            // Disabled after the reset, which raises the selection handler that enables them.
+            _applyRitesButton.IsEnabled = false;
+            _applyStatusButton.IsEnabled = false;
+
+            if (clearHeadstoneList)
+            {
+                _headstoneSelectionComboBox.Items.Clear();
+                _headstoneSelectionComboBox.IsEnabled = false;
+            }
+        }
+
+        private void ClearRawHexDump()
+        {
+            _rawHexDumpTextBox.Text = string.Empty;
+            if (_advancedHexDumpTextBox != null) _advancedHexDumpTextBox.Text = string.Empty;
+        }
+
+        /// <summary>
+        /// Shows the dungeon type with its ID (bytes 0x10 to 0x13) and the join requirements: the
+        /// rite byte of each of the four slots with its name.
+        /// </summary>
+        private void UpdateDungeonInfoDisplay(byte[] headstoneData)
+        {
+            string dungeonId = Convert.ToHexString(headstoneData, 0x10, 4);
+            _dungeonTypeHexInfoTextBlock.Text = $"Dungeon Type: {AvaloniaHeadstoneReader.GetActualDungeonType(headstoneData)} (ID {dungeonId})";
+
+            var rites = new[] { 0x3C, 0x44, 0x4C, 0x54 }
+                .Select(offset => headstoneData[offset + 7])
+                .Select(riteByte => $"{riteByte:X2} {GetRiteDisplayNameFromByte(riteByte)}");
+            _joinReqsHexInfoTextBlock.Text = $"Join Requirements: {string.Join(" | ", rites)}";
+        }
+
+        /// <summary>
+        /// The SAVESLOT item: the save's DisplayName, bound so that a reused item shows its new
+        /// save.
+        /// </summary>
+        private static TextBlock CreateDiscoveredSaveFileItem(DiscoveredSaveFile saveFile)
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding(nameof(DiscoveredSaveFile.DisplayName)));
+            return text;
+        }
+
+        /// <summary>
+        /// Save LOCALLY needs a real headstone to take its bytes from.
+        /// </summary>
+        private void UpdateSaveLocalDungeonButtonState()
+        {
+            if (_saveLocalDungeonButton != null) _saveLocalDungeonButton.IsEnabled = GetSelectedHeadstoneBaseOffset() != -1;
+        }
+
+        private void UpdateRiteSlotsEnabledState()
+        {
+            bool hasHeadstone = GetSelectedHeadstoneBaseOffset() != -1;
+            _riteSlot1ComboBox.IsEnabled = hasHeadstone;
+            _riteSlot2ComboBox.IsEnabled = hasHeadstone;
+            _riteSlot3ComboBox.IsEnabled = hasHeadstone;
+            _riteSlot4ComboBox.IsEnabled = hasHeadstone;
+        }
+
+        /// <summary>
+        /// Used by the Dungeon Manager for the saves it reads itself.
+        /// </summary>
+        public int FindInventoryOffset(byte[] saveFileBytes) => AvaloniaHeadstoneReader.FindInventoryOffset(saveFileBytes);
+
+        /// <summary>
+        /// Selects in SAVESLOT the save chosen in the Dungeon Manager; the same save again changes
+        /// nothing.
+        /// </summary>
+        public void SynchronizeSaveFileSelection(DiscoveredSaveFile saveFile)
+        {
+            _discoveredSaveFilesComboBox.SelectedItem = saveFile;
+        }
+
+        /// <summary>
+        /// Selects the headstone chosen in the Dungeon Manager; -1 or an index the list does not
+        /// hold leaves the selection as it is.
+        /// </summary>
+        public void SynchronizeHeadstoneSelection(int headstoneIndex)
+        {
+            if (_headstoneSelectionComboBox.IsEnabled && headstoneIndex >= 0 && headstoneIndex < _headstoneSelectionComboBox.ItemCount)
+            {
+                _headstoneSelectionComboBox.SelectedIndex = headstoneIndex;
+            }
         }
     }
 }

@@ -13,9 +13,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -564,9 +566,19 @@ namespace DorriLio.AvaloniaGUI
                 BorderBrush = Brushes.Transparent
             };
             ToolTip.SetTip(editButton, "Edit hex value");
-            // The returned task is discarded. UpdateSingleHeadstonePropertyAsync reports its own
-            // outcome through the status line.
-            editButton.Click += (s, e) => { _ = UpdateSingleHeadstonePropertyAsync(property); };
+            // The dialog's applied value becomes the input that UpdateSingleHeadstonePropertyAsync
+            // writes; it reports its own outcome through the status line.
+            editButton.Click += async (s, e) =>
+            {
+                var (applied, newHexValue) = await HexEditDialog.ShowDialogAsync(this, property.Property.Name, property.CurrentValueHex, property.Property.Length);
+                if (!applied)
+                {
+                    UpdateStatus("Edit cancelled.");
+                    return;
+                }
+                property.NewValueHex = newHexValue;
+                await UpdateSingleHeadstonePropertyAsync(property);
+            };
             
             // Add to grid
             grid.Children.Add(indexText);
@@ -808,6 +820,289 @@ namespace DorriLio.AvaloniaGUI
             {
                 UpdateStatus($"Error processing hex data: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// The name of the rite option whose preset ends in this code; an unknown code gives None.
+        /// </summary>
+        private string GetRiteDisplayNameFromByte(byte riteByte)
+        {
+            return RiteOptions.FirstOrDefault(option => option.Value[7] == riteByte)?.DisplayName ?? "None";
+        }
+
+        /// <summary>
+        /// The property rows have no inline editor (null is passed): values change through EDIT and
+        /// the shared paste, and the rows are rebuilt after each write.
+        /// </summary>
+        private TextBox? _embeddedEditor;
+
+        private void SetupEmbeddedEditor(TextBox? editor)
+        {
+            _embeddedEditor = editor;
+        }
+
+        private void UpdateEmbeddedEditor(string currentValueHex)
+        {
+            if (_embeddedEditor != null) _embeddedEditor.Text = currentValueHex;
+        }
+
+        /// <summary>
+        /// A change in a rite box enables APPLY rites, a change in the fourth-layer or poison box
+        /// enables APPLY status.
+        /// </summary>
+        private void EnhancementComboBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+        {
+            if (sender == _fourthLayerStatusComboBox || sender == _poisonStatusComboBox)
+            {
+                _applyStatusButton.IsEnabled = true;
+            }
+            else
+            {
+                _applyRitesButton.IsEnabled = true;
+            }
+        }
+
+        /// <summary>
+        /// Marks the buffer as edited and enables Save and Revert.
+        /// </summary>
+        private void MarkDataModified()
+        {
+            _isDataModified = true;
+            _saveChangesButton.IsEnabled = true;
+            if (_revertChangesButton != null) _revertChangesButton.IsEnabled = true;
+        }
+
+        /// <summary>
+        /// Shows the buffer's bytes again by reloading the selected headstone; the selection stays.
+        /// </summary>
+        private void RefreshAllDataAfterApply()
+        {
+            LoadHeadstoneData();
+        }
+
+        /// <summary>
+        /// Writes the preset of each rite box into its slot at 0x3C, 0x44, 0x4C and 0x54.
+        /// </summary>
+        private void ApplyRitesButton_Click(object? sender, RoutedEventArgs e)
+        {
+            int baseOffset = GetSelectedHeadstoneBaseOffset();
+            if (_saveFileBytes == null || baseOffset < 0)
+            {
+                UpdateStatus("Error: No headstone selected.");
+                return;
+            }
+
+            var slots = new[] { (_riteSlot1ComboBox, 0x3C), (_riteSlot2ComboBox, 0x44), (_riteSlot3ComboBox, 0x4C), (_riteSlot4ComboBox, 0x54) };
+            foreach (var (comboBox, riteSlotOffset) in slots)
+            {
+                if (comboBox.SelectedItem is EnhancementItem { Value: { } preset })
+                {
+                    Array.Copy(preset, 0, _saveFileBytes, baseOffset + riteSlotOffset, preset.Length);
+                }
+            }
+
+            MarkDataModified();
+            RefreshAllDataAfterApply();
+            UpdateStatus($"Applied rites to Headstone {GetSelectedHeadstoneZeroBasedIndex() + 1}. Save changes to apply.");
+        }
+
+        /// <summary>
+        /// Writes the chosen fourth-layer value at 0x14 and the dungeon's poison on or off byte at
+        /// 0x3B. An N/A box carries no value, so it writes nothing.
+        /// </summary>
+        private void ApplyStatusButton_Click(object? sender, RoutedEventArgs e)
+        {
+            int baseOffset = GetSelectedHeadstoneBaseOffset();
+            if (_saveFileBytes == null || baseOffset < 0)
+            {
+                UpdateStatus("Error: No headstone selected.");
+                return;
+            }
+
+            if (_fourthLayerStatusComboBox.SelectedItem is EnhancementItem { Value: { } fourthLayer })
+            {
+                Array.Copy(fourthLayer, 0, _saveFileBytes, baseOffset + 0x14, fourthLayer.Length);
+            }
+
+            byte[] headstoneData = _saveFileBytes[baseOffset..(baseOffset + 125)];
+            bool poisonOn = (_poisonStatusComboBox.SelectedItem as EnhancementItem)?.DisplayName.StartsWith("On") == true;
+            byte? poisonByte = AvaloniaHeadstoneReader.GetPoisonByteForDungeon(headstoneData, poisonOn);
+            if (poisonByte.HasValue)
+            {
+                _saveFileBytes[baseOffset + 0x3B] = poisonByte.Value;
+            }
+
+            MarkDataModified();
+            RefreshAllDataAfterApply();
+            UpdateStatus($"Applied status to Headstone {GetSelectedHeadstoneZeroBasedIndex() + 1}. Save changes to apply.");
+        }
+
+        /// <summary>
+        /// Copies the selected headstone's 125 bytes as one hex string, like the row COPY buttons.
+        /// </summary>
+        private async void CopyHeadstoneBytesButton_Click(object? sender, RoutedEventArgs e)
+        {
+            int baseOffset = GetSelectedHeadstoneBaseOffset();
+            if (_saveFileBytes == null || baseOffset < 0)
+            {
+                UpdateStatus("Error: No headstone selected.");
+                return;
+            }
+
+            try
+            {
+                string hex = Convert.ToHexString(_saveFileBytes, baseOffset, 125);
+                var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+                if (clipboard != null) await clipboard.SetTextAsync(hex);
+                UpdateStatus($"Copied {hex.Length / 2} bytes of Headstone {GetSelectedHeadstoneZeroBasedIndex() + 1} to clipboard.");
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus($"Error copying to clipboard: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// After a confirmation, the selected headstone becomes 125 zero bytes.
+        /// </summary>
+        private async void EmptyHeadstoneButton_Click(object? sender, RoutedEventArgs e)
+        {
+            int baseOffset = GetSelectedHeadstoneBaseOffset();
+            if (_saveFileBytes == null || baseOffset < 0)
+            {
+                UpdateStatus("Error: No headstone selected.");
+                return;
+            }
+
+            int headstoneNumber = GetSelectedHeadstoneZeroBasedIndex() + 1;
+            var confirmDialog = new SimpleMessageDialog("Confirm Delete",
+                $"Are you sure you want to delete the dungeon in Headstone {headstoneNumber}?\n\nAll 125 bytes of the headstone will be set to zero.");
+            bool confirmed = false;
+            confirmDialog.AddButton("Delete", () => { confirmed = true; });
+            confirmDialog.AddButton("Cancel", () => { });
+            await confirmDialog.ShowDialog(this);
+
+            if (!confirmed)
+            {
+                UpdateStatus("Operation cancelled.");
+                return;
+            }
+
+            Array.Clear(_saveFileBytes, baseOffset, 125);
+            MarkDataModified();
+            RefreshAllDataAfterApply();
+            UpdateStatus($"Headstone {headstoneNumber} emptied. Save changes to apply.");
+        }
+
+        /// <summary>
+        /// Takes a buffer edited by the Dungeon Manager as this window's save data, as an unsaved
+        /// edit.
+        /// </summary>
+        public void UpdateSaveFileInMemory(byte[] saveFileBytes)
+        {
+            _saveFileBytes = saveFileBytes;
+            MarkDataModified();
+            RefreshAllDataAfterApply();
+            UpdateStatus("Dungeon applied from the Dungeon Manager. Save changes to apply.");
+        }
+
+        /// <summary>
+        /// Opens the Dungeon Manager over this window with the saves, the online dungeons (read
+        /// from the data file on first use), the local lists and this window's current choice.
+        /// </summary>
+        private async void ImportOnlineDungeonButton_Click(object? sender, RoutedEventArgs e)
+        {
+            if (_availableDungeons.Count == 0)
+            {
+                _availableDungeons = LoadOnlineDungeons();
+            }
+
+            var dungeonManager = new DungeonManagerWindow(this);
+            dungeonManager.LoadSaveFiles(DiscoveredSaveFiles);
+            await dungeonManager.LoadOnlineData(_availableDungeons);
+            await dungeonManager.LoadLocalData();
+            dungeonManager.SynchronizeFromMainWindow((DiscoveredSaveFile)_discoveredSaveFilesComboBox.SelectedItem!, GetSelectedHeadstoneZeroBasedIndex());
+            dungeonManager.Show(this);
+        }
+
+        /// <summary>
+        /// Reads dungeons.json beside the program: one category per key. A missing or broken file
+        /// is reported and gives no categories.
+        /// </summary>
+        private List<DungeonCategory> LoadOnlineDungeons()
+        {
+            try
+            {
+                string json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dungeons.json"));
+                var dungeons = JsonSerializer.Deserialize<DungeonList>(json) ?? new DungeonList();
+                return new List<DungeonCategory>
+                {
+                    new DungeonCategory("Farming", dungeons.Farming),
+                    new DungeonCategory("Equipment", dungeons.Equipment),
+                    new DungeonCategory("Blood Gems", dungeons.BloodGems),
+                    new DungeonCategory("Testing", dungeons.Testing)
+                };
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus($"Error reading online dungeons: {ex.Message}");
+                return new List<DungeonCategory>();
+            }
+        }
+
+        /// <summary>
+        /// Stores the selected headstone's 125 bytes in a local list under the name chosen in
+        /// SimpleDungeonExportDialog; creator and date are the current user and time.
+        /// </summary>
+        private async void SaveLocalDungeonButton_Click(object? sender, RoutedEventArgs e)
+        {
+            int baseOffset = GetSelectedHeadstoneBaseOffset();
+            if (_saveFileBytes == null || baseOffset < 0)
+            {
+                UpdateStatus("Error: No headstone selected.");
+                return;
+            }
+
+            byte[] headstoneData = _saveFileBytes[baseOffset..(baseOffset + 125)];
+            var dialog = new SimpleDungeonExportDialog(headstoneData, await LocalService.LoadAllDungeonsAsync());
+            var result = await dialog.ShowDialog<SimpleDungeonExportDialog.SaveResult?>(this);
+            if (result == null) return;
+
+            var dungeon = new LocalDungeonItem
+            {
+                Name = result.DungeonName,
+                HexBytes = headstoneData.Select(b => b.ToString("X2")).ToList()
+            };
+            if (await LocalService.SaveDungeonAsync(dungeon, result.ListName))
+            {
+                UpdateStatus($"Saved '{dungeon.Name}' to local list '{result.ListName}'.");
+            }
+            else
+            {
+                UpdateStatus($"Error: Could not save '{dungeon.Name}' locally.");
+            }
+        }
+
+        /// <summary>
+        /// Opens the local dungeon browser; a dungeon it returns ("Use in Game") is written into
+        /// the selected headstone as an unsaved edit, as the Dungeon Manager's import does.
+        /// </summary>
+        private async void BrowseLocalDungeonsButton_Click(object? sender, RoutedEventArgs e)
+        {
+            var browser = new LocalDungeonBrowserWindow();
+            var dungeon = await browser.ShowDialog<LocalDungeonItem?>(this);
+            if (dungeon == null) return;
+
+            int headstoneSlot = GetSelectedHeadstoneZeroBasedIndex() + 1;
+            if (_saveFileBytes == null || !OnlineDungeonImporter.ImportDungeon(_saveFileBytes, _inventoryOffset, headstoneSlot, dungeon.ToDungeonInfo()))
+            {
+                UpdateStatus($"Error: Could not write '{dungeon.Name}' into a headstone. Select a save and a headstone first.");
+                return;
+            }
+
+            MarkDataModified();
+            RefreshAllDataAfterApply();
+            UpdateStatus($"Local dungeon '{dungeon.Name}' written to Headstone {headstoneSlot}. Save changes to apply.");
         }
     }
 }

@@ -393,6 +393,15 @@ namespace DorriLio.AvaloniaGUI
             ToolTip.SetTip(saveLocalButton, "Save current dungeon to your local collection");
             dungeonButtonsPanel.Children.Add(saveLocalButton);
 
+            var browseLocalButton = Named(new Button
+            {
+                Content = "Browse LOCAL",
+                Background = Brush(0xFF666666),
+                Foreground = Brush(uint.MaxValue)
+            }, "BrowseLocalDungeonsButton");
+            ToolTip.SetTip(browseLocalButton, "Browse your local collections and use a dungeon in the selected headstone");
+            dungeonButtonsPanel.Children.Add(browseLocalButton);
+
             var revertButton = Named(new Button
             {
                 Content = "Discard CHANGES",

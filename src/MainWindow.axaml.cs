@@ -13,8 +13,11 @@ using Avalonia.Interactivity;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows.Input;
 
 namespace DorriLio.AvaloniaGUI
@@ -342,6 +345,130 @@ namespace DorriLio.AvaloniaGUI
                 // Shown modally, owned by this window, so the main window cannot be used until the
                 // user picks a button.
                 await dialog.ShowDialog(this);
+            }
+        }
+
+        /// <summary>
+        /// Writes a message to the status line under the window.
+        /// </summary>
+        private void UpdateStatus(string message)
+        {
+            _statusTextBlock.Text = $"Status: {message}";
+        }
+
+        /// <summary>
+        /// Closing goes through MainWindow_Closing, which asks first when there are unsaved edits.
+        /// </summary>
+        private void TopCloseButton_Click(object? sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void InitializeWindowMoving()
+        {
+            var titleBar = this.FindControl<Grid>("WindowTitleBar");
+            if (titleBar != null) titleBar.PointerPressed += WindowTitleBar_PointerPressed;
+        }
+
+        /// <summary>
+        /// The window has no system chrome, so a left-button drag on the title bar moves it.
+        /// </summary>
+        private void WindowTitleBar_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            {
+                BeginMoveDrag(e);
+            }
+        }
+
+        private void InitializeTombProspectorsLink()
+        {
+            var link = this.FindControl<Button>("ChaliceDungeonExplorationLink");
+            if (link != null) link.Click += OpenTombProspectorsLink;
+        }
+
+        /// <summary>
+        /// Opens the glyph documentation in the default browser; a launch failure is ignored.
+        /// </summary>
+        private void OpenTombProspectorsLink(object? sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = "https://www.tombprospectors.com",
+                    UseShellExecute = true
+                });
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Hands over this window's own settings object: SettingsWindow changes it in place, so
+        /// the next save of the settings from here keeps the new values.
+        /// </summary>
+        private void OpenSettingsWindow()
+        {
+            var settingsWindow = new SettingsWindow(_appSettings);
+            _ = settingsWindow.ShowDialog(this);
+        }
+
+        private async void SaveChangesButton_Click(object? sender, RoutedEventArgs e)
+        {
+            await SaveChangesInternalAsync();
+        }
+
+        /// <summary>
+        /// Writes the whole buffer over the selected save file. BackupManager makes an automatic
+        /// backup first when auto-backup is enabled in the settings.
+        /// </summary>
+        private async Task SaveChangesInternalAsync()
+        {
+            if (_saveFileBytes == null || _discoveredSaveFilesComboBox.SelectedItem is not DiscoveredSaveFile saveFile)
+            {
+                UpdateStatus("Error: No save file loaded.");
+                return;
+            }
+
+            try
+            {
+                string backupResult = await BackupManager.CreateAutoBackupAsync(saveFile.FilePath, "save");
+                await File.WriteAllBytesAsync(saveFile.FilePath, _saveFileBytes);
+
+                _isDataModified = false;
+                _saveChangesButton.IsEnabled = false;
+                if (_revertChangesButton != null) _revertChangesButton.IsEnabled = false;
+                UpdateStatus($"Saved changes to {saveFile.DisplayName}. {backupResult}".Trim());
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus($"Error saving file: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Drops the edits by reading the save file again and showing the selected headstone anew.
+        /// </summary>
+        private async void RevertChangesButton_Click(object? sender, RoutedEventArgs e)
+        {
+            if (_discoveredSaveFilesComboBox.SelectedItem is not DiscoveredSaveFile saveFile) return;
+
+            try
+            {
+                _saveFileBytes = await File.ReadAllBytesAsync(saveFile.FilePath);
+                _inventoryOffset = AvaloniaHeadstoneReader.FindInventoryOffset(_saveFileBytes);
+
+                _isDataModified = false;
+                _saveChangesButton.IsEnabled = false;
+                if (_revertChangesButton != null) _revertChangesButton.IsEnabled = false;
+                RefreshAllDataAfterApply();
+                UpdateStatus($"Discarded changes to {saveFile.DisplayName}.");
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus($"Error reloading save file: {ex.Message}");
             }
         }
     }

@@ -7,7 +7,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using DorriLio.Code.Lib;
 
 
 namespace DorriLio.AvaloniaGUI;

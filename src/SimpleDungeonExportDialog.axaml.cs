@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -15,6 +16,10 @@ public partial class SimpleDungeonExportDialog : Window
 {
     private readonly byte[] _headstoneData;
     private readonly List<LocalDungeonItem> _existingDungeons;
+    /// <summary>
+    /// False while the headstone data is refused, so no name can enable Save.
+    /// </summary>
+    private bool _isDataValid;
     private TextBox _nameTextBox = null!;
     private ComboBox _listComboBox = null!;
     private Button _newListButton = null!;
@@ -40,7 +45,7 @@ public partial class SimpleDungeonExportDialog : Window
         // name, or FindControl would find nothing.
         InitializeComponent();
         InitializeControls();
-        LoadAvailableLists();
+        _ = LoadAvailableLists();
         ValidateHeadstoneData();
         ValidateName(); // Initial validation
     }
@@ -108,6 +113,7 @@ public partial class SimpleDungeonExportDialog : Window
         }
         
         ShowSuccess("Dungeon data is valid and unique");
+        _isDataValid = true;
     }
     
     private void NameTextBox_TextChanged(object? sender, TextChangedEventArgs e)
@@ -117,6 +123,9 @@ public partial class SimpleDungeonExportDialog : Window
     
     private void ValidateName()
     {
+        // Refused data keeps its message and Save stays disabled.
+        if (!_isDataValid) return;
+
         // Lengths are counted after trimming, so "  ab  " counts as 2 characters and is rejected.
         var name = _nameTextBox.Text?.Trim();
         
@@ -181,12 +190,12 @@ public partial class SimpleDungeonExportDialog : Window
         _statusTextBlock.Foreground = new SolidColorBrush(Color.Parse("#10B981"));
     }
     
-    private async void LoadAvailableLists()
+    private async Task LoadAvailableLists()
     {
         try
         {
-            // LoadAvailableLists is async void and not awaited, so construction goes on before the
-            // lists arrive. Any exception is swallowed and leaves the combo box as it was.
+            // The constructor does not await this, so construction goes on before the lists
+            // arrive. Any exception is swallowed and leaves the combo box as it was.
             _availableLists = await LocalService.GetAvailableListsAsync();
             _listComboBox.Items.Clear();
             
@@ -313,7 +322,7 @@ public partial class SimpleDungeonExportDialog : Window
             if (success)
             {
                 // Reload lists and select the new one
-                LoadAvailableLists();
+                await LoadAvailableLists();
                 
                 // Find and select the newly created list
                 for (int i = 0; i < _listComboBox.Items.Count; i++)
