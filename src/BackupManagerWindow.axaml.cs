@@ -216,8 +216,9 @@ namespace DorriLio.AvaloniaGUI
                 // An empty TextBox can report null Text, so null becomes an empty string before
                 // the call.
                 string result = await BackupManager.CreateBackupAsync(_currentSaveFilePath, customName ?? "", notes ?? "");
-                UpdateStatus(result);
+                // The list is reloaded first, so its "Found N backups." does not replace the result.
                 RefreshBackupsList();
+                UpdateStatus(result);
             }
         }
 
@@ -260,8 +261,9 @@ namespace DorriLio.AvaloniaGUI
                 // The confirmation text says a backup of the current save is made first, so the
                 // list is reloaded afterwards.
                 var result = await BackupManager.RestoreBackupAsync(_currentSaveFilePath, selectedBackup);
-                UpdateStatus(result);
+                // The list is reloaded first, so its "Found N backups." does not replace the result.
                 RefreshBackupsList();
+                UpdateStatus(result);
             }
         }
 
@@ -295,8 +297,9 @@ namespace DorriLio.AvaloniaGUI
             {
                 UpdateStatus("Deleting backup...");
                 var result = await BackupManager.DeleteBackupAsync(selectedBackup);
-                UpdateStatus(result);
+                // The list is reloaded first, so its "Found N backups." does not replace the result.
                 RefreshBackupsList();
+                UpdateStatus(result);
             }
         }
 

@@ -518,6 +518,11 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private async void DiscoveredSaveFilesComboBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
+            // Headstone 1 is shown first, unless the Dungeon Manager switched the save and keeps
+            // its own headstone.
+            int headstoneIndex = Math.Max(_pendingHeadstoneIndex, 0);
+            _pendingHeadstoneIndex = -1;
+
             if (!await CheckUnsavedChangesAsync())
             {
                 // Revert selection; the handler is detached meanwhile, so the revert does not ask again
@@ -596,8 +601,8 @@ namespace DorriLio.AvaloniaGUI
                     ClearAllHeadstoneDataAndControls(true);
                 }
                 
-                // When the headstone list was filled, selecting index 0 fires
-                // HeadstoneSelectionComboBox_SelectionChanged, which loads Headstone 1; otherwise
+                // When the headstone list was filled, selecting headstoneIndex fires
+                // HeadstoneSelectionComboBox_SelectionChanged, which loads that headstone; otherwise
                 // LoadHeadstoneData is called directly and reports in the status why nothing could
                 // be shown.
                 if (_headstoneSelectionComboBox.IsEnabled && _headstoneSelectionComboBox.Items.Count > 0 && _inventoryOffset != -1)
@@ -605,7 +610,7 @@ namespace DorriLio.AvaloniaGUI
                     var firstItem = _headstoneSelectionComboBox.Items[0]?.ToString();
                     if (firstItem != null && !firstItem.Equals("No headstones found", StringComparison.OrdinalIgnoreCase))
                     {
-                        _headstoneSelectionComboBox.SelectedIndex = 0;
+                        _headstoneSelectionComboBox.SelectedIndex = headstoneIndex;
                     }
                     else
                     {
@@ -918,8 +923,8 @@ namespace DorriLio.AvaloniaGUI
 
         /// <summary>
         /// Empties the hex dump, the info lines and the property rows, puts the rite and status
-        /// boxes back on their first entry and disables both APPLY buttons. With true the headstone
-        /// list is emptied too.
+        /// boxes back on their first entry and disables both APPLY buttons, the rite boxes and Save
+        /// LOCALLY. With true the headstone list is emptied too.
         /// </summary>
         private void ClearAllHeadstoneDataAndControls(bool clearHeadstoneList)
         {
@@ -943,6 +948,8 @@ namespace DorriLio.AvaloniaGUI
                 _headstoneSelectionComboBox.Items.Clear();
                 _headstoneSelectionComboBox.IsEnabled = false;
             }
+            UpdateSaveLocalDungeonButtonState();
+            UpdateRiteSlotsEnabledState();
         }
 
         private void ClearRawHexDump()
@@ -1000,11 +1007,19 @@ namespace DorriLio.AvaloniaGUI
         public int FindInventoryOffset(byte[] saveFileBytes) => AvaloniaHeadstoneReader.FindInventoryOffset(saveFileBytes);
 
         /// <summary>
+        /// The headstone to show once a save picked in the Dungeon Manager has loaded, or -1.
+        /// </summary>
+        private int _pendingHeadstoneIndex = -1;
+
+        /// <summary>
         /// Selects in SAVESLOT the save chosen in the Dungeon Manager; the same save again changes
-        /// nothing.
+        /// nothing. The headstone the manager keeps, which it has just selected here, stays
+        /// selected after the new save has loaded.
         /// </summary>
         public void SynchronizeSaveFileSelection(DiscoveredSaveFile saveFile)
         {
+            if (_discoveredSaveFilesComboBox.SelectedItem == saveFile) return;
+            _pendingHeadstoneIndex = _headstoneSelectionComboBox.SelectedIndex;
             _discoveredSaveFilesComboBox.SelectedItem = saveFile;
         }
 

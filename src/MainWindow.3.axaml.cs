@@ -863,6 +863,17 @@ namespace DorriLio.AvaloniaGUI
         }
 
         /// <summary>
+        /// The selected headstone's offset in the buffer, or -1 after reporting that none is
+        /// selected.
+        /// </summary>
+        private int RequireSelectedHeadstone()
+        {
+            int baseOffset = GetSelectedHeadstoneBaseOffset();
+            if (baseOffset < 0) UpdateStatus("Error: No headstone selected.");
+            return baseOffset;
+        }
+
+        /// <summary>
         /// Marks the buffer as edited and enables Save and Revert.
         /// </summary>
         private void MarkDataModified()
@@ -885,12 +896,8 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private void ApplyRitesButton_Click(object? sender, RoutedEventArgs e)
         {
-            int baseOffset = GetSelectedHeadstoneBaseOffset();
-            if (_saveFileBytes == null || baseOffset < 0)
-            {
-                UpdateStatus("Error: No headstone selected.");
-                return;
-            }
+            int baseOffset = RequireSelectedHeadstone();
+            if (baseOffset < 0 || _saveFileBytes == null) return;
 
             var slots = new[] { (_riteSlot1ComboBox, 0x3C), (_riteSlot2ComboBox, 0x44), (_riteSlot3ComboBox, 0x4C), (_riteSlot4ComboBox, 0x54) };
             foreach (var (comboBox, riteSlotOffset) in slots)
@@ -912,12 +919,8 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private void ApplyStatusButton_Click(object? sender, RoutedEventArgs e)
         {
-            int baseOffset = GetSelectedHeadstoneBaseOffset();
-            if (_saveFileBytes == null || baseOffset < 0)
-            {
-                UpdateStatus("Error: No headstone selected.");
-                return;
-            }
+            int baseOffset = RequireSelectedHeadstone();
+            if (baseOffset < 0 || _saveFileBytes == null) return;
 
             if (_fourthLayerStatusComboBox.SelectedItem is EnhancementItem { Value: { } fourthLayer })
             {
@@ -942,12 +945,8 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private async void CopyHeadstoneBytesButton_Click(object? sender, RoutedEventArgs e)
         {
-            int baseOffset = GetSelectedHeadstoneBaseOffset();
-            if (_saveFileBytes == null || baseOffset < 0)
-            {
-                UpdateStatus("Error: No headstone selected.");
-                return;
-            }
+            int baseOffset = RequireSelectedHeadstone();
+            if (baseOffset < 0 || _saveFileBytes == null) return;
 
             try
             {
@@ -967,12 +966,8 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private async void EmptyHeadstoneButton_Click(object? sender, RoutedEventArgs e)
         {
-            int baseOffset = GetSelectedHeadstoneBaseOffset();
-            if (_saveFileBytes == null || baseOffset < 0)
-            {
-                UpdateStatus("Error: No headstone selected.");
-                return;
-            }
+            int baseOffset = RequireSelectedHeadstone();
+            if (baseOffset < 0 || _saveFileBytes == null) return;
 
             int headstoneNumber = GetSelectedHeadstoneZeroBasedIndex() + 1;
             var confirmDialog = new SimpleMessageDialog("Confirm Delete",
@@ -1056,12 +1051,8 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private async void SaveLocalDungeonButton_Click(object? sender, RoutedEventArgs e)
         {
-            int baseOffset = GetSelectedHeadstoneBaseOffset();
-            if (_saveFileBytes == null || baseOffset < 0)
-            {
-                UpdateStatus("Error: No headstone selected.");
-                return;
-            }
+            int baseOffset = RequireSelectedHeadstone();
+            if (baseOffset < 0 || _saveFileBytes == null) return;
 
             byte[] headstoneData = _saveFileBytes[baseOffset..(baseOffset + 125)];
             var dialog = new SimpleDungeonExportDialog(headstoneData, await LocalService.LoadAllDungeonsAsync());
