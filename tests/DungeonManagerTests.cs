@@ -25,9 +25,6 @@ public class DungeonManagerTests : AppTest, IDisposable
 
     public void Dispose() => Console.SetOut(_originalConsole);
 
-    private static string Value(MainWindow window, string property) =>
-        window.HeadstonePropertyEditors.Single(p => p.Property.Name == property).CurrentValueHex;
-
     private static List<string> Hex(byte[] bytes) => bytes.Select(b => b.ToString("X2")).ToList();
 
     private static LocalDungeonItem Dungeon(string name, string dungeonId) => new()

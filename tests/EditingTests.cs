@@ -13,9 +13,6 @@ namespace DorriLio.AvaloniaGUI.Tests;
 /// </summary>
 public class EditingTests : AppTest
 {
-    private static string Value(MainWindow window, string property) =>
-        window.HeadstonePropertyEditors.Single(p => p.Property.Name == property).CurrentValueHex;
-
     /// <summary>
     /// The COPY or EDIT button in the ADVANCED tab's row of this property.
     /// </summary>

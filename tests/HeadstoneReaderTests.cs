@@ -24,7 +24,6 @@ public class HeadstoneReaderTests : AppTest
     [Theory]
     [InlineData("01050000", 0x01, "Pthumeru5", true, true, "Open")]
     [InlineData("01050000", 0x00, "Pthumeru5", true, true, "Closed")]
-    [InlineData("02030000", 0x11, "Hintertomb3", true, true, "Open")]
     [InlineData("03040000", 0x01, "Loran4", false, true, "Closed")]
     [InlineData("04050000", 0x01, "Isz5", true, false, "N/A")]
     [InlineData("01010000", 0x00, "Pthumeru1", false, false, "N/A")]

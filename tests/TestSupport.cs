@@ -143,8 +143,10 @@ public abstract class AppTest
     protected string SaveFolder => Path.Combine(ShadPS4, "user", "savedata", "1000", "CUSA00900", "SPRJ0005");
     protected string Save0 => Path.Combine(SaveFolder, "userdata0000");
     protected string Save1 => Path.Combine(SaveFolder, "userdata0001");
-    protected readonly List<string> StatusHistory = new();
-    private static List<string> CurrentStatusHistory = new();
+    /// <summary>
+    /// Every text the main window's status line has shown since the last StartAsync.
+    /// </summary>
+    protected static readonly List<string> StatusHistory = new();
 
     [ModuleInitializer]
     internal static void UseTemporaryHome()
@@ -155,7 +157,6 @@ public abstract class AppTest
 
     protected AppTest()
     {
-        CurrentStatusHistory = StatusHistory;
         if (Directory.Exists(Home)) Directory.Delete(Home, true);
         Directory.CreateDirectory(Path.Combine(Home, ".config"));
         Directory.CreateDirectory(Path.Combine(Home, "Documents"));
@@ -198,6 +199,12 @@ public abstract class AppTest
     protected static T Find<T>(Window window, string name) where T : Control =>
         window.FindControl<T>(name) ?? throw new InvalidOperationException(name + " not found");
 
+    /// <summary>
+    /// The current value of a headstone property as the ADVANCED tab shows it, e.g. "01 05 00 00".
+    /// </summary>
+    protected static string Value(MainWindow window, string property) =>
+        window.HeadstonePropertyEditors.Single(p => p.Property.Name == property).CurrentValueHex;
+
     protected static string Status(Window window) => Find<TextBlock>(window, "StatusTextBlock").Text ?? "";
 
     /// <summary>
@@ -238,7 +245,7 @@ public abstract class AppTest
         var start = DateTime.Now;
         while (!condition())
         {
-            if ((DateTime.Now - start).TotalMilliseconds > timeoutMs) throw new TimeoutException("Condition not met in time; status history: " + string.Join(" | ", CurrentStatusHistory));
+            if ((DateTime.Now - start).TotalMilliseconds > timeoutMs) throw new TimeoutException("Condition not met in time; status history: " + string.Join(" | ", StatusHistory));
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(10);
         }
