@@ -990,12 +990,13 @@ namespace DorriLio.AvaloniaGUI
         }
 
         /// <summary>
-        /// Takes a buffer edited by the Dungeon Manager as this window's save data, as an unsaved
-        /// edit.
+        /// Takes the selected headstone's 125 bytes from a buffer edited by the Dungeon Manager,
+        /// at that buffer's own inventory offset, into this window's save data as an unsaved edit.
         /// </summary>
         public void UpdateSaveFileInMemory(byte[] saveFileBytes)
         {
-            _saveFileBytes = saveFileBytes;
+            int sourceOffset = FindInventoryOffset(saveFileBytes) + 88328 + GetSelectedHeadstoneZeroBasedIndex() * 125;
+            Array.Copy(saveFileBytes, sourceOffset, _saveFileBytes!, GetSelectedHeadstoneBaseOffset(), 125);
             MarkDataModified();
             RefreshAllDataAfterApply();
             UpdateStatus("Dungeon applied from the Dungeon Manager. Save changes to apply.");
@@ -1017,7 +1018,7 @@ namespace DorriLio.AvaloniaGUI
             await dungeonManager.LoadOnlineData(_availableDungeons);
             await dungeonManager.LoadLocalData();
             dungeonManager.SynchronizeFromMainWindow((DiscoveredSaveFile)_discoveredSaveFilesComboBox.SelectedItem!, GetSelectedHeadstoneZeroBasedIndex());
-            dungeonManager.Show(this);
+            await dungeonManager.ShowDialog(this);
         }
 
         /// <summary>

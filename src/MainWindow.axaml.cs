@@ -407,12 +407,14 @@ namespace DorriLio.AvaloniaGUI
 
         /// <summary>
         /// Hands over this window's own settings object: SettingsWindow changes it in place, so
-        /// the next save of the settings from here keeps the new values.
+        /// the next save of the settings from here keeps the new values. A backup restored there
+        /// is read in afterwards, unless there are unsaved edits.
         /// </summary>
-        private void OpenSettingsWindow()
+        private async void OpenSettingsWindow()
         {
             var settingsWindow = new SettingsWindow(_appSettings);
-            _ = settingsWindow.ShowDialog(this);
+            await settingsWindow.ShowDialog(this);
+            if (!_isDataModified) await ReloadSelectedSaveFileAsync();
         }
 
         private async void SaveChangesButton_Click(object? sender, RoutedEventArgs e)
@@ -453,7 +455,19 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private async void RevertChangesButton_Click(object? sender, RoutedEventArgs e)
         {
-            if (_discoveredSaveFilesComboBox.SelectedItem is not DiscoveredSaveFile saveFile) return;
+            if (await ReloadSelectedSaveFileAsync() is DiscoveredSaveFile saveFile)
+            {
+                UpdateStatus($"Discarded changes to {saveFile.DisplayName}.");
+            }
+        }
+
+        /// <summary>
+        /// Reads the selected save file again and shows the selected headstone anew; gives the
+        /// save, or null when none is selected or reading failed.
+        /// </summary>
+        private async Task<DiscoveredSaveFile?> ReloadSelectedSaveFileAsync()
+        {
+            if (_discoveredSaveFilesComboBox.SelectedItem is not DiscoveredSaveFile saveFile) return null;
 
             try
             {
@@ -464,11 +478,12 @@ namespace DorriLio.AvaloniaGUI
                 _saveChangesButton.IsEnabled = false;
                 if (_revertChangesButton != null) _revertChangesButton.IsEnabled = false;
                 RefreshAllDataAfterApply();
-                UpdateStatus($"Discarded changes to {saveFile.DisplayName}.");
+                return saveFile;
             }
             catch (Exception ex)
             {
                 UpdateStatus($"Error reloading save file: {ex.Message}");
+                return null;
             }
         }
     }

@@ -98,9 +98,13 @@ public class DungeonManagerTests : AppTest, IDisposable
     }
 
     [AvaloniaFact]
-    public async Task Apply_of_a_searched_online_dungeon_is_an_unsaved_edit_that_save_changes_writes()
+    public async Task Apply_of_a_searched_online_dungeon_joins_the_main_windows_unsaved_edits_and_save_changes_writes_both()
     {
         var window = await StartAsync(0);
+        Find<ComboBox>(window, "RiteSlot1ComboBox").SelectedIndex = 0;
+        Click(window, "ApplyRitesButton");
+        var edited = SaveFormat.Save();
+        edited[SaveFormat.HeadstoneOffset(0) + 0x3C + 7] = 0;
         var manager = await OpenManagerAsync(window);
         var list = await ShowCategoryAsync(manager, "Equipment", 2);
         Type(Find<TextBox>(manager, "OnlineSearchTextBox"), "SD5R");
@@ -114,10 +118,11 @@ public class DungeonManagerTests : AppTest, IDisposable
         await WaitUntil(() => Value(window, "Dungeon ID") == "03 04 00 00");
         Assert.Equal(File.ReadAllBytes(Save0), SaveFormat.Save());
 
+        manager.Close();
         Click(window, "SaveChangesButton");
         await WaitUntil(() => !Find<Button>(window, "SaveChangesButton").IsEnabled);
-        Assert.Equal(Convert.FromHexString(string.Concat(found.Bytes)), HeadstoneInFile(Save0, 1));
-        Assert.Equal(SaveFormat.Save()[SaveFormat.HeadstoneOffset(0)..SaveFormat.HeadstoneOffset(1)], HeadstoneInFile(Save0, 0));
+        Convert.FromHexString(string.Concat(found.Bytes)).CopyTo(edited, SaveFormat.HeadstoneOffset(1));
+        Assert.Equal(edited, File.ReadAllBytes(Save0));
     }
 
     [AvaloniaFact]

@@ -27,9 +27,9 @@ public class SettingsBackupTests : AppTest
     /// <summary>
     /// The Backup Manager as SETTINGS opens it, for the save selected in the main window.
     /// </summary>
-    private async Task<BackupManagerWindow> OpenBackupManagerAsync()
+    private async Task<BackupManagerWindow> OpenBackupManagerAsync(MainWindow? main = null)
     {
-        var settings = await OpenSettingsAsync(await StartAsync(0));
+        var settings = await OpenSettingsAsync(main ?? await StartAsync(0));
         Click(settings, "OpenBackupManagerButton");
         BackupManagerWindow? manager = null;
         await WaitUntil(() => (manager = settings.OwnedWindows.OfType<BackupManagerWindow>().SingleOrDefault()) != null);
@@ -176,6 +176,35 @@ public class SettingsBackupTests : AppTest
         Assert.Equal(SaveFormat.Save(), File.ReadAllBytes(Save0));
         var safety = Assert.Single(Directory.GetFiles(Backups, "userdata0000_prerestore_*.bak"));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(safety));
+    }
+
+    [AvaloniaFact]
+    public async Task A_backup_restored_from_settings_is_read_in_so_the_next_save_keeps_it()
+    {
+        var main = await StartAsync(0);
+        await BackupManager.CreateBackupAsync(Save0, "before", "");
+        Find<ComboBox>(main, "RiteSlot4ComboBox").SelectedIndex = 4;
+        Click(main, "ApplyRitesButton");
+        Click(main, "SaveChangesButton");
+        await WaitUntil(() => !Find<Button>(main, "SaveChangesButton").IsEnabled);
+
+        var manager = await OpenBackupManagerAsync(main);
+        Find<ListBox>(manager, "BackupListBox").SelectedItem = Listed(manager).Single(b => b.CustomName == "before");
+        Click(manager, "RestoreBackupButton");
+        await ClickInDialogAsync(manager, "Restore");
+        await WaitUntil(() => Find<TextBlock>(manager, "StatusTextBlock").Text!.StartsWith("Backup restored successfully"));
+        var settings = (Window)manager.Owner!;
+        Click(manager, "CloseButton");
+        Click(settings, "CancelButton");
+        await WaitUntil(() => Value(main, "Rite 4") == "00 00 00 00 00 00 00 00");
+
+        Find<ComboBox>(main, "RiteSlot1ComboBox").SelectedIndex = 0;
+        Click(main, "ApplyRitesButton");
+        Click(main, "SaveChangesButton");
+        await WaitUntil(() => !Find<Button>(main, "SaveChangesButton").IsEnabled);
+        var expected = SaveFormat.Save();
+        expected[SaveFormat.HeadstoneOffset(0) + 0x3C + 7] = 0;
+        Assert.Equal(expected, File.ReadAllBytes(Save0));
     }
 
     [AvaloniaFact]
