@@ -110,12 +110,18 @@ public static class BackupManager
             if (File.Exists(metadataFile))
             {
                 // Splitting at the first '=' only lets values contain '='. A line with no '=' maps
-                // its whole text to an empty value. Notes typed over several lines give extra
-                // lines, blank or repeated; only the first line of each key is kept.
-                var metadata = File.ReadAllLines(metadataFile)
+                // its whole text to an empty value. Notes is written last and may run over several
+                // lines, blank or repeated, so every line from it on is its value.
+                var lines = File.ReadAllLines(metadataFile);
+                int notesLine = Array.FindIndex(lines, line => line.StartsWith("Notes="));
+                var metadata = lines.Take(notesLine < 0 ? lines.Length : notesLine)
                                   .Select(line => line.Split('=', 2))
                                   .DistinctBy(parts => parts[0])
                                   .ToDictionary(parts => parts[0], parts => parts.Length > 1 ? parts[1] : "");
+                if (notesLine >= 0)
+                {
+                    metadata["Notes"] = string.Join(Environment.NewLine, lines.Skip(notesLine))["Notes=".Length..];
+                }
                 
                 if (metadata.ContainsKey("OriginalFile"))
                 {

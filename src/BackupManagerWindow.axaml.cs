@@ -190,8 +190,9 @@ namespace DorriLio.AvaloniaGUI
             // Only the OK handler fills these, and they are read after ShowDialog returns.
             string customName = null;
             string notes = null;
-            // Only the dialog's CREATE and CANCEL buttons complete this task.
+            // CREATE and CANCEL complete this task; closing the dialog any other way cancels.
             var tcs = new TaskCompletionSource<bool>();
+            dialog.Closed += (s, args) => tcs.TrySetResult(false);
 
             okButton.Click += (s, args) =>
             {
@@ -207,7 +208,8 @@ namespace DorriLio.AvaloniaGUI
                 dialog.Close();
             };
 
-            // This returns when the dialog closes, after either button has set the task result.
+            // This returns when the dialog closes, after a button or the Closed handler has set the
+            // task result.
             await dialog.ShowDialog(this);
 
             if (await tcs.Task)

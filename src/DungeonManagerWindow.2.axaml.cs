@@ -485,6 +485,7 @@ public partial class DungeonManagerWindow : Window
           selectedDungeon.Creator = creatorTextBox.Text?.Trim() ?? Environment.UserName;
 
           // Update date from combo boxes
+          string dateNote = "";
           try
           {
             // A day that does not exist in the chosen month, such as 31 with Februar, makes the
@@ -496,8 +497,8 @@ public partial class DungeonManagerWindow : Window
             // kept.
             int month = monthComboBox.SelectedIndex + 1;
             // The year list covers only 2020 to 2030. A dungeon created in, say, 2019 opens with
-            // no year selected, so saving without picking one stores 2024.
-            int year = int.Parse(yearComboBox.SelectedItem?.ToString() ?? "2024");
+            // no year selected, so saving without picking one keeps its year.
+            int year = int.Parse(yearComboBox.SelectedItem?.ToString() ?? selectedDungeon.CreatedDate.Year.ToString());
             int hour = int.Parse(hourComboBox.SelectedItem?.ToString() ?? "0");
             int minute = int.Parse(minuteComboBox.SelectedItem?.ToString() ?? "0");
 
@@ -507,7 +508,8 @@ public partial class DungeonManagerWindow : Window
           }
           catch
           {
-            // Bei ungültigem Datum bleibt das bisherige Datum erhalten
+            // Bei ungültigem Datum bleibt das bisherige Datum erhalten; the message says so.
+            dateNote = " The date was kept, as that day does not exist in that month.";
           }
 
           // Save changes via LocalService - mit alten UND neuen Namen
@@ -521,7 +523,7 @@ public partial class DungeonManagerWindow : Window
               // Lokale Listen neu laden
               await RefreshLocalLists();
 
-              ShowSuccessMessage($"Dungeon '{selectedDungeon.Name}' updated successfully!");
+              ShowSuccessMessage($"Dungeon '{selectedDungeon.Name}' updated successfully!{dateNote}");
             }
             else
             {

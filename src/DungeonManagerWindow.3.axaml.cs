@@ -31,6 +31,8 @@ public partial class DungeonManagerWindow : Window
                 if (_inventoryOffset == -1)
                 {
                     ShowErrorMessage("Could not find inventory offset in save file.");
+                    // Empties and disables the headstone list, so no stale headstone stays chosen.
+                    UpdateHeadstoneSelection();
                     return;
                 }
 
@@ -352,7 +354,9 @@ public partial class DungeonManagerWindow : Window
         };
         closeButton.Click += (s, e) => dialog.Close();
 
-        StackPanel panel = new StackPanel();
+        // The star row gives the text the room left above the Close button, so it scrolls there.
+        Grid panel = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
+        Grid.SetRow(closeButton, 1);
         panel.Children.Add(scrollViewer);
         panel.Children.Add(closeButton);
 

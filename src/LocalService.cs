@@ -149,11 +149,20 @@ public static class LocalService
                 throw new ArgumentException("List name must be specified - no default list available");
             }
 
-            // Lists match by exact, case-sensitive Name. The dungeon is added without duplicate
-            // checks; ValidateName and ValidateHexData do those checks.
-            var list = (await GetAvailableListsAsync()).FirstOrDefault(l => l.Name == listName);
+            // Lists match as their files do: a name that differs only in case or in invalid
+            // characters is the same list, and the list of exactly that name comes first. The
+            // dungeon is added without duplicate checks; ValidateName and ValidateHexData do those
+            // checks.
+            var list = (await GetAvailableListsAsync()).OrderByDescending(l => l.Name == listName).FirstOrDefault(l =>
+                SanitizeFileName(l.Name).Equals(SanitizeFileName(listName), StringComparison.OrdinalIgnoreCase));
             if (list == null)
             {
+                // A list file that could not be read is not replaced by a new, one-dungeon list.
+                if (File.Exists(Path.Combine(LocalListsPath, SanitizeFileName(listName) + ".json")))
+                {
+                    return false;
+                }
+
                 // Create new list
                 list = new LocalDungeonList { Name = listName, Dungeons = new List<LocalDungeonItem>() };
             }

@@ -156,12 +156,12 @@ namespace DorriLio.AvaloniaGUI
                                     displayName = $"{profileDir.Name} - {filename.Replace("userdata", "Slot ")}";
                                     // When the characters after the eighth parse as a number the
                                     // label is replaced again: "0003" gives slot 3 and the label
-                                    // "userdata0003", without the profile part. A name shorter
-                                    // than eight characters makes Substring throw, and the catch
-                                    // keeps the bare file name.
+                                    // "<profile> - Slot 0003", so saves of different profiles
+                                    // stay apart. A name shorter than eight characters makes
+                                    // Substring throw, and the catch keeps the bare file name.
                                     if (int.TryParse(filename.Substring(8), out int slotNumber))
                                     {
-                                        displayName = $"userdata{slotNumber:D4}";
+                                        displayName = $"{profileDir.Name} - Slot {slotNumber:D4}";
                                     }
                                 }
                             }

@@ -748,7 +748,7 @@ namespace DorriLio.AvaloniaGUI
                 Content = "EDIT",
                 HorizontalAlignment = HorizontalAlignment.Center
             };
-            Grid.SetColumn(editButton, 3);
+            Grid.SetColumn(editButton, 4);
             // The AppButton and Edit classes select the window styles that give the dark look and
             // a 60-pixel width, which sits inside the 70-pixel Edit column.
             editButton.Classes.Add("AppButton");

@@ -96,9 +96,9 @@ public partial class OnlineDungeonSelectionWindow : Window
         // Initialize category combo box
         if (categoryComboBox != null && _dungeonCategories != null)
         {
-            // This exact string is also what FilterDungeons compares against to mean "no category
-            // filter", so both places must stay identical.
-            categoryComboBox.Items.Add("All Categories (211 dungeons)");
+            // This text, with the count of all dungeons, is also what FilterDungeons compares
+            // against to mean "no category filter", so both places must stay identical.
+            categoryComboBox.Items.Add($"All Categories ({_dungeonCategories.Sum(c => c.Dungeons.Count)} dungeons)");
             foreach (var category in _dungeonCategories)
             {
                 categoryComboBox.Items.Add($"{category.Name} ({category.Dungeons.Count} dungeons)");
@@ -202,7 +202,7 @@ public partial class OnlineDungeonSelectionWindow : Window
         var filteredDungeons = _allDungeons.Where(d =>
         {
             // Filter by category
-            var categoryMatch = (selectedCategory == "All Categories (211 dungeons)") ||
+            var categoryMatch = (selectedCategory == $"All Categories ({_allDungeons.Count} dungeons)") ||
                                _dungeonCategories.Any(c => c.Name == selectedCategory.Split(" (")[0] && c.Dungeons.Contains(d));
 
             // Filter by search text (search across glyph, description, and layers)

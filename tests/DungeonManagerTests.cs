@@ -30,7 +30,7 @@ public class DungeonManagerTests : AppTest, IDisposable
     private static LocalDungeonItem Dungeon(string name, string dungeonId) => new()
     {
         Name = name, Description = "about " + name, Creator = "tester",
-        CreatedDate = new DateTime(2024, 5, 6, 7, 8, 0), HexBytes = Hex(SaveFormat.Headstone(dungeonId, 0x00, 0x00))
+        CreatedDate = new DateTime(2019, 5, 6, 7, 8, 0), HexBytes = Hex(SaveFormat.Headstone(dungeonId, 0x00, 0x00))
     };
 
     /// <summary>
@@ -170,7 +170,7 @@ public class DungeonManagerTests : AppTest, IDisposable
         await WaitUntil(() => _console.ToString().Contains("Dungeon 'Beta Prime' updated successfully"));
         var caves = (await LocalService.LoadListAsync("Caves"))!.Dungeons;
         Assert.Equal(new[] { "Alpha", "Beta Prime" }, caves.Select(d => d.Name));
-        Assert.Equal("renamed", caves[1].Description);
+        Assert.Equal(("renamed", new DateTime(2019, 5, 6, 7, 8, 0)), (caves[1].Description, caves[1].CreatedDate));
 
         Type(Find<TextBox>(manager, "LocalSearchTextBox"), "");
         Select<LocalDungeonItem>(await ShowLocalListAsync(manager, "Caves"), d => d.Name == "Alpha");

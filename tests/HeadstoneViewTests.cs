@@ -27,9 +27,13 @@ public class HeadstoneViewTests : AppTest
         await WaitUntil(() => Status(window).Contains("missing 'user' subdirectory"));
         Assert.Empty(SaveNames(window));
 
+        var otherProfile = Directory.CreateDirectory(SaveFolder.Replace("1000", "1001")).FullName;
+        File.WriteAllBytes(Path.Combine(otherProfile, "userdata0000"), SaveFormat.Save());
         TestFiles.NextPicks.Enqueue(ShadPS4);
         Click(window, "SelectShadPS4FolderButton");
-        await WaitUntil(() => SaveNames(window).Length == 2);
+        await WaitUntil(() => SaveNames(window).Length == 3);
+        var labels = Find<ComboBox>(window, "DiscoveredSaveFilesComboBox").Items.Cast<DiscoveredSaveFile>().Select(s => s.DisplayName);
+        Assert.Equal(3, labels.Distinct().Count());
     }
 
     [AvaloniaFact]

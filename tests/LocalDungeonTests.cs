@@ -241,6 +241,20 @@ public class LocalDungeonTests : AppTest
     }
 
     [Fact]
+    public async Task Saving_a_dungeon_joins_the_list_in_the_same_file_and_leaves_an_unreadable_list_alone()
+    {
+        await StoreAsync("Runs_Farming", Dungeon("Pthumeru Run"));
+        Assert.True(await LocalService.SaveDungeonAsync(Dungeon("Isz Gems"), "runs/farming"));
+        Assert.Equal(new[] { "Pthumeru Run", "Isz Gems" }, await StoredNames("Runs_Farming"));
+        Assert.Single(Directory.GetFiles(Lists));
+
+        var broken = Path.Combine(Lists, "Broken.json");
+        File.WriteAllText(broken, "{ \"Name\": \"Broken\", \"Dungeons\": [");
+        Assert.False(await LocalService.SaveDungeonAsync(Dungeon("Loran Chalice"), "Broken"));
+        Assert.Equal("{ \"Name\": \"Broken\", \"Dungeons\": [", File.ReadAllText(broken));
+    }
+
+    [Fact]
     public void Hex_data_must_be_125_bytes_not_stored_yet()
     {
         var stored = Dungeon("Old Run", "alice", Headstone1);

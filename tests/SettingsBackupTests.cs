@@ -250,7 +250,7 @@ public class SettingsBackupTests : AppTest
     {
         await BackupManager.CreateBackupAsync(Save0, "multi", "first\n\nsecond\nsecond\n\nthird");
         var backup = Assert.Single(BackupManager.GetAllBackups());
-        Assert.Equal(("multi", "first"), (backup.CustomName, backup.Notes));
+        Assert.Equal(("multi", "first\n\nsecond\nsecond\n\nthird"), (backup.CustomName, backup.Notes));
     }
 
     [Fact]
