@@ -116,7 +116,6 @@ public static class BackupManager
                 int notesLine = Array.FindIndex(lines, line => line.StartsWith("Notes="));
                 var metadata = lines.Take(notesLine < 0 ? lines.Length : notesLine)
                                   .Select(line => line.Split('=', 2))
-                                  .DistinctBy(parts => parts[0])
                                   .ToDictionary(parts => parts[0], parts => parts.Length > 1 ? parts[1] : "");
                 if (notesLine >= 0)
                 {

@@ -508,7 +508,8 @@ public partial class DungeonManagerWindow : Window
           }
           catch
           {
-            // Bei ungültigem Datum bleibt das bisherige Datum erhalten; the message says so.
+            // Bei ungültigem Datum bleibt das bisherige Datum erhalten
+            // The success message then says that the date was kept.
             dateNote = " The date was kept, as that day does not exist in that month.";
           }
 

@@ -153,12 +153,14 @@ public static class LocalService
             // characters is the same list, and the list of exactly that name comes first. The
             // dungeon is added without duplicate checks; ValidateName and ValidateHexData do those
             // checks.
-            var list = (await GetAvailableListsAsync()).OrderByDescending(l => l.Name == listName).FirstOrDefault(l =>
-                SanitizeFileName(l.Name).Equals(SanitizeFileName(listName), StringComparison.OrdinalIgnoreCase));
+            var fileName = SanitizeFileName(listName);
+            var list = (await GetAvailableListsAsync())
+                .OrderByDescending(l => l.Name == listName)
+                .FirstOrDefault(l => SanitizeFileName(l.Name).Equals(fileName, StringComparison.OrdinalIgnoreCase));
             if (list == null)
             {
                 // A list file that could not be read is not replaced by a new, one-dungeon list.
-                if (File.Exists(Path.Combine(LocalListsPath, SanitizeFileName(listName) + ".json")))
+                if (File.Exists(Path.Combine(LocalListsPath, fileName + ".json")))
                 {
                     return false;
                 }

@@ -525,7 +525,8 @@ namespace DorriLio.AvaloniaGUI
 
             if (!await CheckUnsavedChangesAsync())
             {
-                // Revert selection; the handler is detached meanwhile, so the revert does not ask again
+                // Revert selection; the handler is detached meanwhile, so the revert does not ask
+                // again
                 _discoveredSaveFilesComboBox.SelectionChanged -= DiscoveredSaveFilesComboBox_SelectionChanged;
                 if (e.RemovedItems.Count > 0)
                 {
