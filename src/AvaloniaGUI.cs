@@ -61,9 +61,6 @@ namespace DorriLio.AvaloniaGUI
         public string? ApplicationVersion { get; set; }
     }
 
-    // ===============================================
-    // HeadstonePropertyViewModel
-    // ===============================================
     public class HeadstonePropertyViewModel : INotifyPropertyChanged
     {
         private readonly MainWindow _mainWindow;

@@ -29,7 +29,7 @@ public partial class DungeonManagerWindow : Window
     {
       try
       {
-        // Erstelle Edit-Dialog (gleicher Stil wie der "Add Dungeon"-Dialog)
+        // Create the edit dialog
         var editDialog = new Window
         {
           Title = "Edit Dungeon",
@@ -49,14 +49,13 @@ public partial class DungeonManagerWindow : Window
           BorderBrush = Brushes.White
         };
 
-        // Erstelle das gleiche Layout wie im "Add Dungeon"-Dialog
         var mainGrid = new Grid();
         // The Auto row holds the custom title bar and the Star row gives the rest of the height to
         // the form.
         mainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         mainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
 
-        // Custom Title Bar (gleich wie im Haupt-Window)
+        // Custom Title Bar
         var editTitleBar = new Grid
         {
           Background = Brushes.Black,
@@ -97,7 +96,7 @@ public partial class DungeonManagerWindow : Window
         Grid.SetRow(editTitleBar, 0);
         mainGrid.Children.Add(editTitleBar);
 
-        // Edit-Form in ScrollViewer (wie im Add-Dialog)
+        // Edit form in a ScrollViewer
         var scrollViewer = new ScrollViewer
         {
           Padding = new Thickness(15),
@@ -107,10 +106,10 @@ public partial class DungeonManagerWindow : Window
 
         var formPanel = new StackPanel { Spacing = 18 };
 
-        // Dungeon-Grundinfo Section
+        // Dungeon info section
         var infoSection = new StackPanel { Spacing = 15 };
 
-        // Name und Creator
+        // Name and Creator
         var nameCreatorGrid = new Grid();
         // The 285 px name column matches the "Created Date" label column, so the left-hand labels
         // of both sections line up.
@@ -214,7 +213,7 @@ public partial class DungeonManagerWindow : Window
 
         infoSection.Children.Add(descriptionGrid);
 
-        // Date and Time Section - EXAKT wie im Add-Dialog
+        // Date and Time Section
         var dateTimeGrid = new Grid
         {
           Margin = new Thickness(0, 10, 0, 0)
@@ -391,7 +390,7 @@ public partial class DungeonManagerWindow : Window
 
         formPanel.Children.Add(infoSection);
 
-        // Action Buttons - EXAKT wie im Add-Dialog
+        // Action Buttons
         var buttonGrid = new Grid
         {
           Margin = new Thickness(0, 8, 0, 0)
@@ -401,7 +400,7 @@ public partial class DungeonManagerWindow : Window
         buttonGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         buttonGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
 
-        // Cancel Button - GLEICHER STIL WIE IM ADD-DIALOG
+        // Cancel Button
         var cancelButton = new Button
         {
           Content = "Cancel",
@@ -419,7 +418,7 @@ public partial class DungeonManagerWindow : Window
         Grid.SetColumn(cancelButton, 1);
         buttonGrid.Children.Add(cancelButton);
 
-        // Save Button - GLEICHER STIL WIE IM ADD-DIALOG
+        // Save Button
         var saveButton = new Button
         {
           Content = "Save Changes",
@@ -473,7 +472,7 @@ public partial class DungeonManagerWindow : Window
         // creator.
         if (dialogResult && !string.IsNullOrWhiteSpace(nameTextBox.Text))
         {
-          // Alten Namen für die Speicherung merken
+          // Keep the old name for saving
           string oldName = selectedDungeon.Name;
 
           // Update dungeon data
@@ -508,12 +507,11 @@ public partial class DungeonManagerWindow : Window
           }
           catch
           {
-            // Bei ungültigem Datum bleibt das bisherige Datum erhalten
-            // The success message then says that the date was kept.
+            // An invalid date keeps the previous date, and the success message says so.
             dateNote = " The date was kept, as that day does not exist in that month.";
           }
 
-          // Save changes via LocalService - mit alten UND neuen Namen
+          // Save changes via LocalService, with the old and the new name
           var selectedList = _localListSelectionComboBox?.SelectedItem as LocalDungeonList;
           // If no list is selected, the edits stay only on the in-memory item, no message is shown
           // and nothing is saved.

@@ -32,7 +32,7 @@ namespace DorriLio.AvaloniaGUI
             PropertyName = propertyName;
             CurrentHexValue = currentHexValue;
             ExpectedLength = expectedLength;
-            WasApplied = false; // ВАЖНО: устанавливаем в false
+            WasApplied = false;
             SetupDialog();
             SetupEventHandlers();
         }
@@ -182,7 +182,7 @@ namespace DorriLio.AvaloniaGUI
                 hexValue.All(c => "0123456789ABCDEF".Contains(c)))
             {
                 NewHexValue = hexValue;
-                WasApplied = true; // ВАЖНО: устанавливаем в true только при применении
+                WasApplied = true;
                 Close();
             }
         }

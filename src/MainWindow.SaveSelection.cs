@@ -254,7 +254,7 @@ namespace DorriLio.AvaloniaGUI
             // returned.
             try
             {
-                // Step 1: Look for userdata0000 - userdata0009 directly in the folder
+                // Look for userdata0000 - userdata0009 directly in the folder
                 for (int i = 0; i <= 9; i++)
                 {
                     var filePath = Path.Combine(folderPath, $"userdata{i:D4}");
@@ -264,10 +264,10 @@ namespace DorriLio.AvaloniaGUI
                     }
                 }
 
-                // Step 2: Look for userdata files in immediate subdirectories
+                // Look for userdata files in immediate subdirectories
                 var subdirectories = Directory.GetDirectories(folderPath);
-                // Steps 1 and 2 both run, so saves lying in the folder itself and in its
-                // subfolders are all returned.
+                // The folder and subfolder searches both run, so saves lying in the folder itself
+                // and in its subfolders are all returned.
                 foreach (var subdir in subdirectories)
                 {
                     for (int i = 0; i <= 9; i++)
@@ -280,7 +280,7 @@ namespace DorriLio.AvaloniaGUI
                     }
                 }
 
-                // Step 3: If still no files found, search with a broader file name pattern
+                // If still no files found, search with a broader file name pattern
                 if (savefiles.Count == 0)
                 {
                     // Look for any files matching pattern userdata* directly in the folder
