@@ -90,14 +90,14 @@ namespace DorriLio.AvaloniaGUI
             bool hasCurrentSave = !string.IsNullOrEmpty(_currentSaveFilePath) && File.Exists(_currentSaveFilePath);
             // This counts backups, not the selection, so the buttons can be enabled with nothing
             // selected. Each handler therefore checks SelectedItem itself.
-            bool hasSelectedBackup = _backups.Count > 0;
+            bool hasBackups = _backups.Count > 0;
             
             // Restore requires both a current save file and at least one backup
-            RestoreBackupButton.IsEnabled = hasSelectedBackup && hasCurrentSave;
+            RestoreBackupButton.IsEnabled = hasBackups && hasCurrentSave;
             
             // Delete and export only require at least one backup
-            DeleteBackupButton.IsEnabled = hasSelectedBackup;
-            ExportBackupButton.IsEnabled = hasSelectedBackup;
+            DeleteBackupButton.IsEnabled = hasBackups;
+            ExportBackupButton.IsEnabled = hasBackups;
             
             // Create backup requires a current save file
             CreateBackupButton.IsEnabled = hasCurrentSave;
@@ -314,14 +314,14 @@ namespace DorriLio.AvaloniaGUI
                 return;
             }
 
-            var dialog = new FilePickerSaveOptions
+            var options = new FilePickerSaveOptions
             {
                 Title = "Export Backup",
                 SuggestedFileName = $"backup_{selectedBackup.CreationDate:yyyyMMdd_HHmmss}.zip"
             };
 
             // This is null when the user cancels the picker, and then nothing is exported.
-            var result = await StorageProvider.SaveFilePickerAsync(dialog);
+            var result = await StorageProvider.SaveFilePickerAsync(options);
             if (result != null)
             {
                 UpdateStatus("Exporting backup...");

@@ -210,8 +210,8 @@ public partial class DungeonManagerWindow : Window
             // A cancelled picker returns an empty list, which imports nothing.
             if (files.Count > 0)
             {
-                var filePath = files[0];
-                using var stream = await filePath.OpenReadAsync();
+                var file = files[0];
+                using var stream = await file.OpenReadAsync();
                 using var reader = new StreamReader(stream);
                 string json = await reader.ReadToEndAsync();
 

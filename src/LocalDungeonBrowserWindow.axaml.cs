@@ -286,7 +286,7 @@ public partial class LocalDungeonBrowserWindow : Window
                     var existingByName = localDungeons.Any(d => d.Name.Equals(dungeon.Name, StringComparison.OrdinalIgnoreCase));
                     // HexBytes are joined into one string and compared ignoring case. For example,
                     // ["AB","CD"] becomes "ABCD" and matches "abcd".
-                    var existingByDnaSequence = localDungeons.Any(d => 
+                    var existingByHexData = localDungeons.Any(d => 
                         string.Join("", d.HexBytes).Equals(string.Join("", dungeon.HexBytes), StringComparison.OrdinalIgnoreCase));
                     
                     // The name is checked first, so a dungeon that clashes on both name and data
@@ -296,7 +296,7 @@ public partial class LocalDungeonBrowserWindow : Window
                         _statusTextBlock.Text = $"Error: A dungeon named '{dungeon.Name}' already exists";
                         return;
                     }
-                    else if (existingByDnaSequence)
+                    else if (existingByHexData)
                     {
                         _statusTextBlock.Text = $"Error: This dungeon data already exists in your collection";
                         return;

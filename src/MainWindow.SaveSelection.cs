@@ -212,11 +212,11 @@ namespace DorriLio.AvaloniaGUI
 
             // Unlike the custom-folder search this method has no try/catch, so an I/O exception
             // from a directory listing propagates to the awaiting caller.
-            foreach (var profileGuidDir in Directory.GetDirectories(savedataBasePath))
+            foreach (var profileDir in Directory.GetDirectories(savedataBasePath))
             {
                 foreach (var titleId in blTitles)
                 {
-                    var specificTitlePath = Path.Combine(profileGuidDir, titleId, "SPRJ0005");
+                    var specificTitlePath = Path.Combine(profileDir, titleId, "SPRJ0005");
                     if (Directory.Exists(specificTitlePath))
                     {
                         // Slots 0 to 9 are probed by exact name; D4 padding gives userdata0000
@@ -854,14 +854,14 @@ namespace DorriLio.AvaloniaGUI
             _poisonStatusComboBox.IsEnabled = true; // Enable for pendulum dungeons
 
             // Byte 0x3B gives the current state: 0x0A or 0x0D count as on, any other value as off.
-            byte headstoneTypeValue = headstoneData[0x3B];
+            byte poisonByte = headstoneData[0x3B];
             string dungeonType = AvaloniaHeadstoneReader.GetActualDungeonType(headstoneData);
             // Rebuilds PoisonOptions for this dungeon before choosing, so the label match below
             // sees that dungeon's labels.
             UpdatePoisonOptionsForDungeonType(dungeonType);
 
             // Determine selected option based on actual headstone value
-            bool expectedToBeEnabled = headstoneTypeValue == 0x0A || headstoneTypeValue == 0x0D;
+            bool expectedToBeEnabled = poisonByte == 0x0A || poisonByte == 0x0D;
 
             // Options are found by label prefix, so every label must begin with "Off" or "On".
             // Example: Pthumeru4 with 0x0D selects "On (20%)"; Isz5 has no On option, so 0x0A
