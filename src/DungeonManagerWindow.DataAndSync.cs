@@ -23,8 +23,7 @@ public partial class DungeonManagerWindow : Window
         {
             try
             {
-                byte[] bytes = await File.ReadAllBytesAsync(selectedSaveFile.FilePath);
-                _saveFileBytes = bytes;
+                _saveFileBytes = await File.ReadAllBytesAsync(selectedSaveFile.FilePath);
                 // -1 marks "no inventory found", and every headstone method checks for it.
                 _inventoryOffset = _mainWindow?.FindInventoryOffset(_saveFileBytes) ?? -1;
 

@@ -367,8 +367,7 @@ public partial class DungeonManagerWindow : Window
 
             // Any index outside 0..5 gives a slot outside 1..6 and is rejected before the save
             // buffer is touched.
-            int selectedZeroBasedIndex = GetSelectedHeadstoneZeroBasedIndex();
-            int headstoneSlot = selectedZeroBasedIndex + 1;
+            int headstoneSlot = GetSelectedHeadstoneZeroBasedIndex() + 1;
             if (headstoneSlot < 1 || headstoneSlot > 6)
             {
                 ShowErrorMessage("Please select a valid headstone slot.");

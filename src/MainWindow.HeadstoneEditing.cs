@@ -449,7 +449,7 @@ namespace DorriLio.AvaloniaGUI
                 BorderBrush = new SolidColorBrush(Color.Parse("White")),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
-                Padding = new Thickness(12, isNameField ? 8 : 8),
+                Padding = new Thickness(12, 8),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(5, 0, 15, 0),
@@ -534,11 +534,8 @@ namespace DorriLio.AvaloniaGUI
             {
                 try
                 {
-                    var propVM = property;
-                    if (propVM == null) return;
-
                     // Format without spaces
-                    string cleanHex = propVM.FormattedHex.Replace(" ", "");
+                    string cleanHex = property.FormattedHex.Replace(" ", "");
                     
                     // Use the existing method
                     TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(cleanHex);
@@ -667,10 +664,9 @@ namespace DorriLio.AvaloniaGUI
                 Array.Copy(newBytes, 0, _saveFileBytes, fileOffset, vm.Property.Length);
 
                 // Update view model
-                string formattedHex = BitConverter.ToString(newBytes).Replace("-", " ");
                 // The new current value uses the same spaced uppercase format as
                 // PopulateHeadstonePropertyEditors, so rows created either way display alike.
-                vm.CurrentValueHex = formattedHex;
+                vm.CurrentValueHex = BitConverter.ToString(newBytes).Replace("-", " ");
                 // Because the input is cleared, a repeated EDIT click without new input fails the
                 // length check for any non-empty property instead of writing the value again.
                 vm.NewValueHex = string.Empty;
@@ -751,7 +747,7 @@ namespace DorriLio.AvaloniaGUI
                 {
                     // Only blocks longer than one headstone are refused here; shorter blocks go on
                     // to confirmation.
-                    UpdateStatus($"Error: Input exceeds maximum headstone size of {125} bytes. Input is {newHeadstoneData.Length} bytes.");
+                    UpdateStatus($"Error: Input exceeds maximum headstone size of 125 bytes. Input is {newHeadstoneData.Length} bytes.");
                     return;
                 }
 

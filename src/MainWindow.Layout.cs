@@ -29,7 +29,7 @@ namespace DorriLio.AvaloniaGUI
     {
         /// <summary>
         /// Wraps a 32-bit ARGB value, with alpha in the top byte, in an immutable solid brush. For
-        /// example, 0xFF000000 is opaque black, uint.MaxValue (0xFFFFFFFF) is opaque white, and
+        /// example, 0xFF000000 is opaque black, 0xFFFFFFFF is opaque white, and
         /// 0x00FFFFFF has alpha zero and paints nothing. Each call makes a new brush, and an
         /// immutable brush can be shared by many controls and setters.
         /// </summary>
@@ -105,7 +105,7 @@ namespace DorriLio.AvaloniaGUI
             titleBar.Children.Add(Named(new TextBlock
             {
                 Text = "ObsaRex Custom Chalices v0.31",
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(15, 0, 0, 0),
                 FontWeight = FontWeight.Bold
@@ -117,7 +117,7 @@ namespace DorriLio.AvaloniaGUI
                 Width = 40,
                 Height = 40,
                 Background = Brush(0xFF000000),
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 BorderThickness = new Thickness(0),
                 FontSize = 16,
                 FontWeight = FontWeight.Bold,
@@ -171,7 +171,7 @@ namespace DorriLio.AvaloniaGUI
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(8, 0, 0, 5),
                 Background = Brush(0xFF444444),
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 BorderThickness = new Thickness(0)
             }, "SwitchModeButton");
             Grid.SetColumn(switchModeButton, 1);
@@ -334,7 +334,7 @@ namespace DorriLio.AvaloniaGUI
                 FontSize = 15,
                 Watermark = "Paste hex bytes here...",
                 Background = Brush(0xFF000000),
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 BorderBrush = Brush(0xFFD3D3D3),
                 VerticalContentAlignment = VerticalAlignment.Center
             }, "SharedHexPasteTextBox");
@@ -388,7 +388,7 @@ namespace DorriLio.AvaloniaGUI
             {
                 Content = "Save LOCALLY",
                 Background = Brush(0xFF666666),
-                Foreground = Brush(uint.MaxValue)
+                Foreground = Brush(0xFFFFFFFF)
             }, "SaveLocalDungeonButton");
             ToolTip.SetTip(saveLocalButton, "Save current dungeon to your local collection");
             dungeonButtonsPanel.Children.Add(saveLocalButton);
@@ -397,7 +397,7 @@ namespace DorriLio.AvaloniaGUI
             {
                 Content = "Browse LOCAL",
                 Background = Brush(0xFF666666),
-                Foreground = Brush(uint.MaxValue)
+                Foreground = Brush(0xFFFFFFFF)
             }, "BrowseLocalDungeonsButton");
             ToolTip.SetTip(browseLocalButton, "Browse your local collections and use a dungeon in the selected headstone");
             dungeonButtonsPanel.Children.Add(browseLocalButton);
@@ -607,7 +607,7 @@ namespace DorriLio.AvaloniaGUI
             var dungeonTypeInfo = Named(new TextBlock
             {
                 FontWeight = FontWeight.Bold,
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 Margin = new Thickness(0, 0, 0, 2),
                 FontSize = 15,
                 HorizontalAlignment = HorizontalAlignment.Center
@@ -717,7 +717,7 @@ namespace DorriLio.AvaloniaGUI
             {
                 Text = "1",
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = Brush(uint.MaxValue)
+                Foreground = Brush(0xFFFFFFFF)
             };
             Grid.SetColumn(rowNumber, 0);
             propertiesGrid1.Children.Add(rowNumber);
@@ -726,7 +726,7 @@ namespace DorriLio.AvaloniaGUI
             {
                 Text = "MapHex",
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = Brush(uint.MaxValue)
+                Foreground = Brush(0xFFFFFFFF)
             };
             Grid.SetColumn(propertyName, 1);
             ToolTip.SetTip(propertyName, "Map layout identifier for dungeon");
@@ -821,7 +821,7 @@ namespace DorriLio.AvaloniaGUI
             {
                 Text = "Page 1/2",
                 FontWeight = FontWeight.SemiBold,
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 FontSize = 14,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 15, 0)
@@ -852,7 +852,7 @@ namespace DorriLio.AvaloniaGUI
                 Text = label,
                 FontWeight = FontWeight.Bold,
                 Margin = new Thickness(0, 0, 0, 5),
-                Foreground = Brush(uint.MaxValue)
+                Foreground = Brush(0xFFFFFFFF)
             };
             // Only a given alignment is applied; null keeps the TextBlock default.
             if (labelAlignment.HasValue)
@@ -864,7 +864,7 @@ namespace DorriLio.AvaloniaGUI
             // targets combo boxes.
             comboBox.HorizontalAlignment = HorizontalAlignment.Stretch;
             comboBox.Background = Brush(0xFF222222);
-            comboBox.Foreground = Brush(uint.MaxValue);
+            comboBox.Foreground = Brush(0xFFFFFFFF);
 
             var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
             panel.Children.Add(labelBlock);
@@ -918,7 +918,7 @@ namespace DorriLio.AvaloniaGUI
             button.BorderBrush = Brush(0x00FFFFFF);
             button.BorderThickness = new Thickness(0);
             button.CornerRadius = new CornerRadius(6);
-            button.Foreground = Brush(uint.MaxValue);
+            button.Foreground = Brush(0xFFFFFFFF);
             button.HorizontalContentAlignment = HorizontalAlignment.Center;
             button.VerticalContentAlignment = VerticalAlignment.Center;
             ToolTip.SetTip(button, toolTip);
@@ -959,7 +959,7 @@ namespace DorriLio.AvaloniaGUI
             {
                 Text = text,
                 FontWeight = FontWeight.Bold,
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brush(0xFFFFFFFF),
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 15
             };
@@ -995,7 +995,7 @@ namespace DorriLio.AvaloniaGUI
             var darkButtonColors = new (AvaloniaProperty Property, object Value)[]
             {
                 (TemplatedControl.BackgroundProperty, Brush(0xFF333333)),
-                (TemplatedControl.ForegroundProperty, Brush(uint.MaxValue)),
+                (TemplatedControl.ForegroundProperty, Brush(0xFFFFFFFF)),
                 (TemplatedControl.BorderBrushProperty, Brush(0xFF555555))
             };
             // Hover raises each channel one step, from 0x33 to 0x44 for the background and from
@@ -1048,20 +1048,20 @@ namespace DorriLio.AvaloniaGUI
             // border and an 8-pixel corner radius.
             Styles.Add(CreateStyle(x => x.OfType<Border>().Class("SimpleBorder"),
                 (Border.BackgroundProperty, Brush(0xFF111111)),
-                (Border.BorderBrushProperty, Brush(uint.MaxValue)),
+                (Border.BorderBrushProperty, Brush(0xFFFFFFFF)),
                 (Border.BorderThicknessProperty, new Thickness(1)),
                 (Border.CornerRadiusProperty, new CornerRadius(8))));
 
             // These styles match by Name, so renaming the link buttons in CreateAdvancedTab would
             // drop their white hover and pressed text.
             Styles.Add(CreateStyle(x => x.OfType<Button>().PropertyEquals(StyledElement.NameProperty, "HexResearchCentralLink").Class(":pointerover"),
-                (TemplatedControl.ForegroundProperty, Brush(uint.MaxValue))));
+                (TemplatedControl.ForegroundProperty, Brush(0xFFFFFFFF))));
             Styles.Add(CreateStyle(x => x.OfType<Button>().PropertyEquals(StyledElement.NameProperty, "ChaliceDungeonExplorationLink").Class(":pointerover"),
-                (TemplatedControl.ForegroundProperty, Brush(uint.MaxValue))));
+                (TemplatedControl.ForegroundProperty, Brush(0xFFFFFFFF))));
             Styles.Add(CreateStyle(x => x.OfType<Button>().PropertyEquals(StyledElement.NameProperty, "HexResearchCentralLink").Class(":pressed"),
-                (TemplatedControl.ForegroundProperty, Brush(uint.MaxValue))));
+                (TemplatedControl.ForegroundProperty, Brush(0xFFFFFFFF))));
             Styles.Add(CreateStyle(x => x.OfType<Button>().PropertyEquals(StyledElement.NameProperty, "ChaliceDungeonExplorationLink").Class(":pressed"),
-                (TemplatedControl.ForegroundProperty, Brush(uint.MaxValue))));
+                (TemplatedControl.ForegroundProperty, Brush(0xFFFFFFFF))));
             Styles.Add(CreateStyle(x => x.OfType<Button>().PropertyEquals(StyledElement.NameProperty, "PrevPageButton").Class(":pointerover"),
                 (TemplatedControl.BackgroundProperty, Brush(0xFF333333))));
             Styles.Add(CreateStyle(x => x.OfType<Button>().PropertyEquals(StyledElement.NameProperty, "NextPageButton").Class(":pointerover"),
@@ -1078,9 +1078,9 @@ namespace DorriLio.AvaloniaGUI
                 (Border.BackgroundProperty, Brush(0xFF000000))));
             Styles.Add(CreateStyle(x => x.OfType<Window>().Template().OfType<Button>().Class("titleBarButton"),
                 (TemplatedControl.BackgroundProperty, Brush(0xFF000000)),
-                (TemplatedControl.ForegroundProperty, Brush(uint.MaxValue))));
+                (TemplatedControl.ForegroundProperty, Brush(0xFFFFFFFF))));
             Styles.Add(CreateStyle(x => x.OfType<Window>().Template().OfType<TextBlock>().Name("PART_TitleTextBlock"),
-                (TextBlock.ForegroundProperty, Brush(uint.MaxValue))));
+                (TextBlock.ForegroundProperty, Brush(0xFFFFFFFF))));
         }
     }
 }

@@ -550,8 +550,7 @@ namespace DorriLio.AvaloniaGUI
             _applyRitesButton.IsEnabled = false;
             _applyStatusButton.IsEnabled = false;
 
-            var selectedItem = _discoveredSaveFilesComboBox.SelectedItem;
-            DiscoveredSaveFile? selectedSave = selectedItem as DiscoveredSaveFile;
+            DiscoveredSaveFile? selectedSave = _discoveredSaveFilesComboBox.SelectedItem as DiscoveredSaveFile;
 
             if (selectedSave != null)
             {

@@ -51,7 +51,7 @@ namespace DorriLio.AvaloniaGUI
         /// </summary>
         private TextBox? _advancedHexDumpTextBox;
         /// <summary>
-        /// Both of these are assigned in InitializeControls only when the matching control exists.
+        /// Both of these are set in InitializeControls and stay null when the matching control is missing.
         /// </summary>
         private TextBox? _sharedHexPasteTextBox;
         private Button? _sharedApplyHexButton;
@@ -228,7 +228,6 @@ namespace DorriLio.AvaloniaGUI
             var copyHeadstoneButton = this.FindControl<Button>("CopyHeadstoneBytesButton");
             if (copyHeadstoneButton != null)
             {
-                copyHeadstoneButton.Click -= (s, e) => OpenSettingsWindow();
                 copyHeadstoneButton.Click += CopyHeadstoneBytesButton_Click;
             }
 
@@ -238,12 +237,10 @@ namespace DorriLio.AvaloniaGUI
             var applyStatusButton = this.FindControl<Button>("ApplyStatusButton");
             if (applyStatusButton != null) applyStatusButton.Click += ApplyStatusButton_Click;
 
-            var pasteTextBox = this.FindControl<TextBox>("SharedHexPasteTextBox");
-            var applyButton = this.FindControl<Button>("SharedApplyHexButton");
-            if (pasteTextBox != null) _sharedHexPasteTextBox = pasteTextBox;
-            if (applyButton != null)
+            _sharedHexPasteTextBox = this.FindControl<TextBox>("SharedHexPasteTextBox");
+            _sharedApplyHexButton = this.FindControl<Button>("SharedApplyHexButton");
+            if (_sharedApplyHexButton != null)
             {
-                _sharedApplyHexButton = applyButton;
                 // Removing before adding leaves exactly one subscription even if this runs more
                 // than once, and removing a handler that was never added does nothing.
                 _sharedApplyHexButton.Click -= ApplySharedHexButton_Click;
