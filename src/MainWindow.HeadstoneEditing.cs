@@ -304,8 +304,8 @@ namespace DorriLio.AvaloniaGUI
 
             // Distribute properties (8 on the first page, the rest on the second)
             int firstPageCount = 8;
-            // With 14 shown properties, page 1 gets indices 1 to 8 and page 2 gets the remaining
-            // 6.
+            // With the reader's 10 properties, page 1 gets indices 1 to 8 and page 2 gets the
+            // remaining 2.
             int secondPageCount = allViewModels.Count - firstPageCount;
 
             // Add to first page
